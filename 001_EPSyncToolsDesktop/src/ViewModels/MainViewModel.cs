@@ -57,17 +57,15 @@ public sealed class MainViewModel : ObservableObject, IDisposable
             "Workspace_iTunesLibrary",
             "itunes_sync",
             apiClient,
-            pickXmlAction: null,
             isConnected: () => IsConnected,
-            onSelectionChanged: RaiseCommandStates);
+            onCommandStatesChanged: RaiseCommandStates);
 
         Music = new WorkspaceViewModel(
             "Workspace_UserMusic",
             "music_copy",
             apiClient,
-            pickXmlAction: null,
             isConnected: () => IsConnected,
-            onSelectionChanged: RaiseCommandStates);
+            onCommandStatesChanged: RaiseCommandStates);
 
         Itunes.PropertyChanged += OnWorkspacePropertyChanged;
         Music.PropertyChanged += OnWorkspacePropertyChanged;
