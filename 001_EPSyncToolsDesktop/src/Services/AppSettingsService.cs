@@ -22,17 +22,7 @@ public sealed class AppSettingsService
             : new AppSettings();
     }
 
-    public async Task<AppSettings> LoadAsync()
-    {
-        var path = SettingsPath;
-        if (!File.Exists(path))
-        {
-            return new AppSettings();
-        }
-
-        await using var stream = File.OpenRead(path);
-        return await JsonSerializer.DeserializeAsync<AppSettings>(stream, JsonOptions).ConfigureAwait(false) ?? new AppSettings();
-    }
+    public Task<AppSettings> LoadAsync() => Task.FromResult(LoadSync());
 
     public void SaveSync(AppSettings settings)
     {
@@ -41,10 +31,13 @@ public sealed class AppSettingsService
         File.WriteAllText(path, JsonSerializer.Serialize(settings, JsonOptions));
     }
 
-    public async Task SaveAsync(AppSettings settings)
+    /// <summary>
+    /// Writes at once, so that saves land in the order they were made: the file is small, and a
+    /// save that overlapped an earlier one would be lost.
+    /// </summary>
+    public Task SaveAsync(AppSettings settings)
     {
-        var path = SettingsPath;
-        Directory.CreateDirectory(Path.GetDirectoryName(path)!);
-        await File.WriteAllTextAsync(path, JsonSerializer.Serialize(settings, JsonOptions)).ConfigureAwait(false);
+        SaveSync(settings);
+        return Task.CompletedTask;
     }
 }
