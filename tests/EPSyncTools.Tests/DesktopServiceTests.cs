@@ -29,7 +29,8 @@ public sealed class DesktopServiceTests
         Assert.True(File.Exists(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "EPSyncTools", "settings.json")));
 
         service.SaveSync(new AppSettings { ItunesLibraryXmlPath = "/lib.xml" });
-        Assert.Equal(("/lib.xml", "192.168."), (service.LoadSync().ItunesLibraryXmlPath, service.LoadSync().LastIpAddress));
+        var again = service.LoadSync();
+        Assert.Equal(("/lib.xml", "192.168."), (again.ItunesLibraryXmlPath, again.LastIpAddress));
     }
 
     [Fact]

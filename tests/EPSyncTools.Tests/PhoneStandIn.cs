@@ -62,14 +62,14 @@ public sealed class PhoneStandIn : IDisposable
     }
 
     /// <summary>Pairs a new client as the program does: connect, then the code from the console.</summary>
-    public async Task<(ApiClient Client, DeviceDiscoveryService Discovery)> PairAsync()
+    public async Task<ApiClient> PairAsync()
     {
         var client = new ApiClient();
         var discovery = new DeviceDiscoveryService(client);
         var result = await discovery.ConnectAsync("127.0.0.1", Port);
         var code = NextLine("code ")[^6..];
         await discovery.VerifyAndCompleteConnectionAsync(result.RequestId, code);
-        return (client, discovery);
+        return client;
     }
 
     public void Dispose()

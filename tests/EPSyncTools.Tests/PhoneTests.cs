@@ -65,7 +65,7 @@ public sealed class PhoneTests : IDisposable
     [Fact]
     public async Task ItunesXmlReachesThePhone()
     {
-        var (client, _) = await phone.PairAsync();
+        using var client = await phone.PairAsync();
         var sync = new SyncService(client);
         var xml = Path.Combine(folder, "Library.xml");
         File.WriteAllText(xml, "<plist version=\"1.0\"><dict/></plist>");
@@ -82,7 +82,7 @@ public sealed class PhoneTests : IDisposable
     [Fact]
     public async Task UploadStoresTheFileThatExistsThenReports()
     {
-        var (client, _) = await phone.PairAsync();
+        using var client = await phone.PairAsync();
         var modified = new DateTime(2024, 3, 5, 14, 7, 0, DateTimeKind.Utc);
         var track = WriteTrack("Rock/a.mp3", "first", modified);
 
@@ -110,7 +110,7 @@ public sealed class PhoneTests : IDisposable
     public async Task LegacyPhoneAnswersExistsWith404()
     {
         using var legacy = new PhoneStandIn(legacy: true);
-        var (client, _) = await legacy.PairAsync();
+        using var client = await legacy.PairAsync();
 
         var error = await Assert.ThrowsAsync<ApiException>(() => client.SyncExistsAsync(SyncModes.MusicCopy, "a.mp3", default));
         Assert.Equal(HttpStatusCode.NotFound, error.StatusCode);
