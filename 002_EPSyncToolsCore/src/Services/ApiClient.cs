@@ -92,15 +92,11 @@ public sealed class ApiClient : IDisposable
         {
             { new StreamContent(File.OpenRead(xmlFilePath)), "file", Path.GetFileName(xmlFilePath) }
         };
-        var result = await SendAsync<SuccessResponse>(HttpMethod.Post, "/api/v1/sync/itunes-library", form, ct).ConfigureAwait(false);
-        return result?.Success == true;
+        return await PostForSuccessAsync("/api/v1/sync/itunes-library", form, ct).ConfigureAwait(false);
     }
 
-    public async Task<bool> NotifySyncCompleteAsync(CancellationToken ct = default)
-    {
-        var result = await SendAsync<SuccessResponse>(HttpMethod.Post, "/api/v1/sync/complete", null, ct).ConfigureAwait(false);
-        return result?.Success == true;
-    }
+    public Task<bool> NotifySyncCompleteAsync(CancellationToken ct = default)
+        => PostForSuccessAsync("/api/v1/sync/complete", null, ct);
 
     /// <summary>
     /// Saves the phone's request log under ApplicationData/EPSyncTools/logs.
@@ -116,6 +112,10 @@ public sealed class ApiClient : IDisposable
     }
 
     public void Dispose() => httpClient.Dispose();
+
+    /// <summary>True only when the phone answers {"success": true}.</summary>
+    private async Task<bool> PostForSuccessAsync(string path, HttpContent? content, CancellationToken ct)
+        => (await SendAsync<SuccessResponse>(HttpMethod.Post, path, content, ct).ConfigureAwait(false))?.Success == true;
 
     private async Task<T?> SendAsync<T>(HttpMethod method, string path, HttpContent? content, CancellationToken ct)
     {
