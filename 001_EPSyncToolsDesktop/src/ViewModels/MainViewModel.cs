@@ -345,6 +345,8 @@ public sealed class MainViewModel : ObservableObject, IDisposable
     /// </summary>
     private async Task ConnectAsync()
     {
+        // A loop left from an earlier connection must not clear the new pairing's state.
+        heartbeatCts?.Cancel();
         IsBusy = true;
         SetConnectionStage(ConnStage.Connecting);
         try
@@ -600,8 +602,8 @@ public sealed class MainViewModel : ObservableObject, IDisposable
                 }
                 catch
                 {
-                    // A cancelled token means Disconnect, a new StartHeartbeat or Dispose ended
-                    // the loop, so it is not reported as a lost connection.
+                    // A cancelled token means Disconnect, a new connection, a new StartHeartbeat or
+                    // Dispose ended the loop, so it is not reported as a lost connection.
                     if (!token.IsCancellationRequested)
                     {
                         // The loop runs on a thread-pool thread; bound properties and command

@@ -32,6 +32,7 @@ public sealed class WorkspaceViewModel : ObservableObject
     private bool suppressNavPush;
     private FileSystemWatcher? fileWatcher;
     private CancellationTokenSource? refreshDebounceCts;
+    private readonly object refreshDebounceLock = new();
     private string itunesXmlPath = string.Empty;
     private string xmlSendStatus = StringProvider.Get("Workspace_ItunesXmlIdle");
     private bool xmlSending;
@@ -543,16 +544,15 @@ public sealed class WorkspaceViewModel : ObservableObject
 
         foreach (var item in selected)
         {
-            // Cancellation between items leaves the loop through the OperationCanceledException
-            // catch below. That marks the session stopped and skips the completion notify.
-            ct.ThrowIfCancellationRequested();
-            done++;
-            // Progress advances before the item is processed, so it reflects items started. With 4
-            // items it reads 25, 50, 75 and 100.
-            Progress = done / (double)total * 100;
-
             try
             {
+                // Cancellation between items leaves the loop through the OperationCanceledException
+                // catch below. That marks the session stopped and skips the completion notify.
+                ct.ThrowIfCancellationRequested();
+                done++;
+                // Progress advances before the item is processed, so it reflects items started. With 4
+                // items it reads 25, 50, 75 and 100.
+                Progress = done / (double)total * 100;
 
                 // In itunes_sync mode, .xml files skip the exists check and the conflict prompt
                 // and go through the dedicated library upload. They still count toward the session
@@ -852,7 +852,8 @@ public sealed class WorkspaceViewModel : ObservableObject
     }
     void StopWatching()
     {
-        refreshDebounceCts?.Cancel();
+        lock (refreshDebounceLock)
+            refreshDebounceCts?.Cancel();
         if (fileWatcher is not null)
         {
             fileWatcher.EnableRaisingEvents = false;
@@ -867,10 +868,16 @@ public sealed class WorkspaceViewModel : ObservableObject
     /// </summary>
     void OnFileSystemChanged(object sender, FileSystemEventArgs e)
     {
-        refreshDebounceCts?.Cancel();
-        refreshDebounceCts?.Dispose();
-        refreshDebounceCts = new CancellationTokenSource();
-        var token = refreshDebounceCts.Token;
+        CancellationToken token;
+        // Events arrive on several pool threads at once; the lock keeps one from cancelling a
+        // source that another has already disposed.
+        lock (refreshDebounceLock)
+        {
+            refreshDebounceCts?.Cancel();
+            refreshDebounceCts?.Dispose();
+            refreshDebounceCts = new CancellationTokenSource();
+            token = refreshDebounceCts.Token;
+        }
         _ = Task.Delay(TimeSpan.FromMilliseconds(600), token)
             .ContinueWith(_ =>
             {
