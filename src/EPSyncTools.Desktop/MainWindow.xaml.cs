@@ -108,14 +108,14 @@ public partial class MainWindow : Window
             // 子容器延迟生成后再选中底部节点
             Dispatcher.BeginInvoke(System.Windows.Threading.DispatcherPriority.Loaded, () =>
             {
-                var parent = FindTreeContainer(host, target) ?? FindTreeContainer(DirectoryTree, target);
-                if (parent == null)
+                var targetItem = FindTreeContainer(host, target) ?? FindTreeContainer(DirectoryTree, target);
+                if (targetItem == null)
                 {
                     return;
                 }
 
-                parent.IsSelected = true;
-                parent.BringIntoView();
+                targetItem.IsSelected = true;
+                targetItem.BringIntoView();
             });
         });
     }

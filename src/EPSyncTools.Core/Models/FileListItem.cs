@@ -78,7 +78,7 @@ public sealed class FileListItem : INotifyPropertyChanged
     {
         // GetExtension returns an empty string for a path without an extension, which falls back
         // to the localized generic file label.
-        var ext = System.IO.Path.GetExtension(item.Track.RelativePath)?.TrimStart('.');
+        var ext = Path.GetExtension(item.Track.RelativePath)?.TrimStart('.');
         var typeName = string.IsNullOrEmpty(ext)
             ? StringProvider.Get("FileType_File")
             : ext.ToUpperInvariant();

@@ -55,14 +55,14 @@ public sealed class MainViewModel : ObservableObject, IDisposable
 
         Itunes = new WorkspaceViewModel(
             "Workspace_iTunesLibrary",
-            "itunes_sync",
+            SyncModes.ItunesSync,
             apiClient,
             isConnected: () => IsConnected,
             onCommandStatesChanged: RaiseCommandStates);
 
         Music = new WorkspaceViewModel(
             "Workspace_UserMusic",
-            "music_copy",
+            SyncModes.MusicCopy,
             apiClient,
             isConnected: () => IsConnected,
             onCommandStatesChanged: RaiseCommandStates);

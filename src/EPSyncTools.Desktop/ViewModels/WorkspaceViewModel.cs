@@ -557,7 +557,7 @@ public sealed class WorkspaceViewModel : ObservableObject
                 // In itunes_sync mode, .xml files skip the exists check and the conflict prompt
                 // and go through the dedicated library upload. They still count toward the session
                 // counters.
-                if (Mode == "itunes_sync" && item.Track.RelativePath.EndsWith(".xml", StringComparison.OrdinalIgnoreCase))
+                if (Mode == SyncModes.ItunesSync && item.Track.RelativePath.EndsWith(".xml", StringComparison.OrdinalIgnoreCase))
                 {
                     setTransferStatus(StringProvider.Get("Transfer_Uploading", done, total, item.Track.RelativePath));
                     var xmlOk = await apiClient.UploadItunesLibraryXmlAsync(item.Track.FilePath, ct).ConfigureAwait(true);
@@ -657,7 +657,7 @@ public sealed class WorkspaceViewModel : ObservableObject
                 else if (!result.Success)
                 {
                     failedCount++;
-                    var errText = string.IsNullOrWhiteSpace(result.Error) ? StringProvider.Get("Api_EmptyResponse") : result.Error!;
+                    var errText = string.IsNullOrWhiteSpace(result.Error) ? StringProvider.Get("Api_EmptyResponse") : result.Error;
                     transferLog.Add(StringProvider.Get("Log_EntryFailed", item.Track.RelativePath, errText));
                     logger.LogError(StringProvider.Get("Log_ErrorUpload"), item.Track.RelativePath, item.Track.FileSize, errText);
                     setTransferStatus(StringProvider.Get("Transfer_UploadFailed", done, total, item.Track.RelativePath, errText));
@@ -788,18 +788,15 @@ public sealed class WorkspaceViewModel : ObservableObject
     {
         if (unixMs <= 0)
             return "—";
-        var dt = DateTimeOffset.FromUnixTimeMilliseconds(unixMs).ToLocalTime();
-        return dt.ToString("yyyy-MM-dd HH:mm:ss");
+        return DateTimeOffset.FromUnixTimeMilliseconds(unixMs).ToLocalTime().ToString("yyyy-MM-dd HH:mm:ss");
     }
     static long GetModifiedTimeMs(string filePath)
     {
         try
         {
-            var ts = File.GetLastWriteTimeUtc(filePath);
             // The result of GetLastWriteTimeUtc has Kind Utc, so the offset is zero and the Unix
             // milliseconds are not shifted by the local zone.
-            var dto = new DateTimeOffset(ts);
-            return dto.ToUnixTimeMilliseconds();
+            return new DateTimeOffset(File.GetLastWriteTimeUtc(filePath)).ToUnixTimeMilliseconds();
         }
         catch
         {
@@ -812,7 +809,7 @@ public sealed class WorkspaceViewModel : ObservableObject
         {
             var d = new DirectoryInfo(directoryPath);
             if (d.Exists)
-                return d.LastWriteTime.ToString("yyyy-MM-dd HH:mm", System.Globalization.CultureInfo.InvariantCulture);
+                return d.LastWriteTime.ToString("yyyy-MM-dd HH:mm", CultureInfo.InvariantCulture);
         }
         catch
         {
